@@ -1,0 +1,1 @@
+<%@ Application Inherits="services.mvc.file.WebApiApplication" Language="C#" %>
