@@ -10,7 +10,7 @@ sql="mariadb --socket=$run/db/db.sock"
 start() {
   dotnet build "$web" -nologo -v q
   mkdir -p "$run"
-  [ -d "$run/db" ] || mariadb-install-db --user=mysql --datadir="$run/db" >"$run/db.log"
+  [ -d "$run/db" ] || mariadb-install-db --user=mysql --datadir="$run/db" >"$run/db.log" 2>&1
   mariadbd --user=mysql --datadir="$run/db" --socket="$run/db/db.sock" --port=3307 --bind-address=127.0.0.1 >>"$run/db.log" 2>&1 &
   for i in $(seq 60); do $sql -e "SELECT 1" >/dev/null 2>&1 && break; sleep 1; done
   $sql -e "CREATE USER IF NOT EXISTS 'files'@'127.0.0.1' IDENTIFIED BY 'files'"
@@ -34,6 +34,6 @@ stop() {
 case "${1:-}" in
   start) start ;;
   stop) stop ;;
-  test) stop; start; trap stop EXIT; dotnet test tests/ServiceTests -nologo ;;
+  test) stop; rm -rf "$run/db"; start; trap stop EXIT; $sql SRVSQL <tests/ServiceTests/seed.sql; dotnet test tests/ServiceTests -nologo ;;
   *) echo "uso: bash service.sh start | stop | test"; exit 2 ;;
 esac
