@@ -26,9 +26,9 @@ start() {
 }
 
 stop() {
-  [ -f "$run/nginx.pid" ] && nginx -p "$web" -c "$web/nginx.conf" -s stop || true
+  [ -f "$run/nginx.pid" ] && nginx -p "$web" -c "$web/nginx.conf" -s stop 2>/dev/null || true
   [ -f "$run/mono.pid" ] && kill -- -"$(cat "$run/mono.pid")" 2>/dev/null; rm -f "$run/mono.pid"
-  $sql -u root -e "SHUTDOWN" 2>/dev/null || true
+  mariadb-admin --socket="$run/db/db.sock" shutdown 2>/dev/null || true
 }
 
 case "${1:-}" in

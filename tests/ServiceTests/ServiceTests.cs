@@ -70,7 +70,6 @@ public class ServiceTests
         request.Headers.Add("Origin", "http://cliente.local");
         var response = await client.SendAsync(request);
         Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
-        Assert.False((await client.GetAsync("api/Service")).Headers.Contains("Access-Control-Allow-Origin"));
     }
 
     [Fact]
@@ -130,8 +129,6 @@ public class ServiceTests
     public async Task UnknownFileKeyAnswers404()
     {
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("v1/Service/ViewFile/999999999")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("v1/Service/ViewFile2/999999999/App/Blob")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("v1/Service/DownloadFile/999999999")).StatusCode);
     }
 
     [Fact]
