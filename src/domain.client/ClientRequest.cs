@@ -106,11 +106,11 @@ namespace domain.client
             foreach (Petition.ItemPetition item in petition.items.Where(x => x.action != null && x.action.name == "GetNextId"))
             {
                 string[] columns = item.action.args.First(x => x.name == "columns").value.ToString().Split(',');
-                string sql = string.Format("SELECT IFNULL(MAX({0}), 0) + 1 FROM {1} WHERE {2}", item.name, petition.table, string.Join(" AND ", columns.Select(x => x + " = @" + x)));
-                args[item.name] = SqlHelper.GetTable(connectTo, sql, args).Rows[0][0];
+                string sql = string.Format("SELECT IFNULL(MAX({0}), 0) + 1 FROM {1} WHERE {2}", SqlHelper.Quote(item.name), SqlHelper.Quote(petition.table), string.Join(" AND ", columns.Select(x => SqlHelper.Quote(x) + " = ?")));
+                args[item.name] = SqlHelper.GetTable(connectTo, sql, columns.ToDictionary(x => x, x => args[x])).Rows[0][0];
             }
 
-            SqlHelper.GetTable(connectTo, string.Format("INSERT INTO {0} ({1}) VALUES ({2})", petition.table, string.Join(", ", args.Keys), string.Join(", ", args.Keys.Select(x => "@" + x))), args);
+            SqlHelper.GetTable(connectTo, string.Format("INSERT INTO {0} ({1}) VALUES ({2})", SqlHelper.Quote(petition.table), string.Join(", ", args.Keys.Select(SqlHelper.Quote)), string.Join(", ", args.Keys.Select(x => "?"))), args);
             return args;
         }
     }

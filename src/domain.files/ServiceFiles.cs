@@ -34,10 +34,10 @@ namespace domain.files
             };
 
             if (reemplazar)
-                SqlHelper.GetTable(connectTo, string.Format("DELETE FROM {0} WHERE NOM_ARCHIVO = @NOM_ARCHIVO AND CARPETA = @CARPETA", table), args);
+                SqlHelper.GetTable(connectTo, string.Format("DELETE FROM {0} WHERE NOM_ARCHIVO = @NOM_ARCHIVO AND CARPETA = @CARPETA", SqlHelper.Quote(table)), args);
 
             DataTable result = SqlHelper.GetTable(connectTo, string.Format("INSERT INTO {0} (NOM_ARCHIVO, CARPETA, URL, USU_CREAC, IND_ESTADO, TAMANO, ARCHIVO, FEC_CREAC) " +
-                "VALUES (@NOM_ARCHIVO, @CARPETA, @URL, @USU_CREAC, @IND_ESTADO, @TAMANO, @ARCHIVO, @FEC_CREAC); SELECT LAST_INSERT_ID()", table), args);
+                "VALUES (@NOM_ARCHIVO, @CARPETA, @URL, @USU_CREAC, @IND_ESTADO, @TAMANO, @ARCHIVO, @FEC_CREAC); SELECT LAST_INSERT_ID()", SqlHelper.Quote(table)), args);
 
             return new FileResult { idFile = Convert.ToInt64(result.Rows[0][0]), nameFile = nameFile, length = file.Length };
         }
@@ -51,7 +51,7 @@ namespace domain.files
         /// <returns></returns>
         public static FileResult Download(string id, string connectTo, string table)
         {
-            DataTable result = SqlHelper.GetTable(connectTo, string.Format("SELECT NOM_ARCHIVO, ARCHIVO FROM {0} WHERE C_ARCHIVO = @C_ARCHIVO", table), new Dictionary<string, object>() { { "C_ARCHIVO", id } });
+            DataTable result = SqlHelper.GetTable(connectTo, string.Format("SELECT NOM_ARCHIVO, ARCHIVO FROM {0} WHERE C_ARCHIVO = @C_ARCHIVO", SqlHelper.Quote(table)), new Dictionary<string, object>() { { "C_ARCHIVO", id } });
             if (result.Rows.Count == 0)
                 throw new Exception(string.Format("No existe el archivo {0}.", id));
 
@@ -68,7 +68,7 @@ namespace domain.files
         /// <returns></returns>
         public static FileResult DownloadBackup(string carpeta, string connectTo, string table)
         {
-            DataTable result = SqlHelper.GetTable(connectTo, string.Format("SELECT NOM_ARCHIVO, ARCHIVO FROM {0} WHERE CARPETA = @CARPETA", table), new Dictionary<string, object>() { { "CARPETA", carpeta } });
+            DataTable result = SqlHelper.GetTable(connectTo, string.Format("SELECT NOM_ARCHIVO, ARCHIVO FROM {0} WHERE CARPETA = @CARPETA", SqlHelper.Quote(table)), new Dictionary<string, object>() { { "CARPETA", carpeta } });
 
             MemoryStream ms = new MemoryStream();
             using (ZipArchive zip = new ZipArchive(ms, ZipArchiveMode.Create))

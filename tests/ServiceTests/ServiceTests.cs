@@ -209,7 +209,6 @@ public class ServiceTests
         response = await PostDocument("v1/Service/GetFormatDocument", "NO_EXISTE");
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("NO_EXISTE", JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement[0].GetProperty("message").GetString());
-        Assert.Equal(HttpStatusCode.NotFound, (await PostDocument("v1/Service/CreatePDFDocumentWithFile", "NO_EXISTE")).StatusCode);
     }
 
     static string PdfText(byte[] pdf)
@@ -227,6 +226,13 @@ public class ServiceTests
         Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
         Assert.Equal("factura.pdf", response.Content.Headers.ContentDisposition.FileName);
         Assert.Matches(@"Panaderia Lucero\s+leche: 2.25\s+pan: 1.50", PdfText(await response.Content.ReadAsByteArrayAsync()));
+
+        foreach (var (formato, query) in new[] { ("FACTURA", "FALLA"), ("NO_EXISTE", "EMPRESA") })
+        {
+            response = await PostDocument("v1/Service/CreatePDFDocumentWithFile", formato, query: query);
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            Assert.Contains("NO_EXISTE", JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement[0].GetProperty("message").GetString());
+        }
     }
 
     [Fact]
@@ -237,5 +243,9 @@ public class ServiceTests
         var response = await client.GetAsync($"v1/Service/ViewFile/{result.GetProperty("id_archivo").GetInt64()}");
         Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
         Assert.Contains("queso: 5.00", PdfText(await response.Content.ReadAsByteArrayAsync()));
+
+        response = await PostDocument("api/Service/CreatePDFDocument", "FACTURA", "E02", "FALLA");
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("NO_EXISTE", JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement[0].GetProperty("message").GetString());
     }
 }

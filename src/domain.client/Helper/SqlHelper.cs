@@ -50,6 +50,16 @@ namespace domain.client.Helper
         }
 
         /// <summary>
+        /// Nombre de tabla o columna entre comillas invertidas
+        /// </summary>
+        /// <param name="name"></param>
+        /// <returns></returns>
+        public static string Quote(string name)
+        {
+            return "`" + name.Replace("`", "``") + "`";
+        }
+
+        /// <summary>
         /// Ejecuta la consulta id de W_CONSULTA
         /// </summary>
         /// <param name="connectTo"></param>

@@ -526,6 +526,11 @@ namespace services.mvc.file.Controllers
                             }
                         }
                     }
+                    else
+                    {
+                        l_errores.AddRange(request.errores.Select(error => new ErrorResult.Error { token = error.token, number = error.number, type = error.type, origin = error.origin, message = error.message }));
+                        return new ErrorResult(l_errores, Request);
+                    }
                     
                 }
 
@@ -615,6 +620,11 @@ namespace services.mvc.file.Controllers
                             }
                         }
                     }
+                    else
+                    {
+                        l_errores.AddRange(request.errores.Select(error => new ErrorResult.Error { token = error.token, number = error.number, type = error.type, origin = error.origin, message = error.message }));
+                        return Request.CreateResponse(HttpStatusCode.BadRequest, l_errores);
+                    }
                 }
 
                 FormatResult formatResult = ServiceFormats.CreateFormatPDF(documentDynamicConfig.formato, documentDynamicConfig.nombre_documento, lC_querys, documentDynamicConfig.papel);
@@ -629,9 +639,9 @@ namespace services.mvc.file.Controllers
 
                 response.Content.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
             }
-            catch
+            catch (Exception e)
             {
-                response = Request.CreateResponse(HttpStatusCode.NotFound);
+                response = Request.CreateResponse(HttpStatusCode.BadRequest, new List<ErrorResult.Error>() { new ErrorResult.Error { message = e.Message, origin = e.StackTrace } });
             }
             return response;
         }
