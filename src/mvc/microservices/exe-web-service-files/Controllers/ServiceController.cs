@@ -43,7 +43,7 @@ namespace services.mvc.file.Controllers
         [Route("v1/Service/Upload/{id?}")]
         [Route("api/Service/Upload/{id?}")]
         [HttpPost]
-        public IHttpActionResult Upload1(string id = null)
+        public IHttpActionResult Upload(string id = null)
         {
             List<ErrorResult.Error> l_errores = new List<ErrorResult.Error>();
             FileResult fileResult = new FileResult();
