@@ -54,14 +54,13 @@ namespace services.mvc.file.Controllers
                 try
                 {
                     HttpPostedFile hpf = HttpContext.Current.Request.Files[file];
-                    System.IO.Stream fileStream = hpf.InputStream;
 
                     var temporal = "&";
 
                     byte[] uploadedFile = null;
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        fileStream.CopyTo(memoryStream);
+                        hpf.InputStream.CopyTo(memoryStream);
                         uploadedFile = memoryStream.ToArray();
                     }
 
@@ -119,14 +118,13 @@ namespace services.mvc.file.Controllers
                 try
                 {
                     HttpPostedFile hpf = HttpContext.Current.Request.Files[file];
-                    System.IO.Stream fileStream = hpf.InputStream;
 
                     var temporalV = "&";
 
                     byte[] uploadedFile = null;
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        fileStream.CopyTo(memoryStream);
+                        hpf.InputStream.CopyTo(memoryStream);
                         uploadedFile = memoryStream.ToArray();
                     }
 
@@ -205,8 +203,7 @@ namespace services.mvc.file.Controllers
                 var fileExtension = Path.GetExtension(fileName);
                 var existContent = false;
 
-                var bytes = fileResult.content;
-                response.Content = new ByteArrayContent(bytes);
+                response.Content = new ByteArrayContent(fileResult.content);
 
                 ContentDispositionHeaderValue contentDisposition = null;
 
@@ -292,8 +289,7 @@ namespace services.mvc.file.Controllers
                 var fileExtension = Path.GetExtension(fileName);
                 var existContent = false;
 
-                var bytes = fileResult.content;
-                response.Content = new ByteArrayContent(bytes);
+                response.Content = new ByteArrayContent(fileResult.content);
 
                 ContentDispositionHeaderValue contentDisposition = null;
 
@@ -470,8 +466,7 @@ namespace services.mvc.file.Controllers
             {
 
                 //recibos post
-                HttpContent requestContent = Request.Content;
-                string jsonContent = requestContent.ReadAsStringAsync().Result;
+                string jsonContent = Request.Content.ReadAsStringAsync().Result;
 
                 var serializer = new DataContractJsonSerializer(typeof(ClientRequest.Petition.DocumentoDynamicConfig));
                 MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonContent));
@@ -564,8 +559,7 @@ namespace services.mvc.file.Controllers
             {
 
                 //recibos post
-                HttpContent requestContent = Request.Content;
-                string jsonContent = requestContent.ReadAsStringAsync().Result;
+                string jsonContent = Request.Content.ReadAsStringAsync().Result;
 
                 var serializer = new DataContractJsonSerializer(typeof(ClientRequest.Petition.DocumentoDynamicConfig));
                 MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonContent));
@@ -663,8 +657,7 @@ namespace services.mvc.file.Controllers
             {
 
                 //recibos post
-                HttpContent requestContent = Request.Content;
-                string jsonContent = requestContent.ReadAsStringAsync().Result;
+                string jsonContent = Request.Content.ReadAsStringAsync().Result;
 
                 var serializer = new DataContractJsonSerializer(typeof(ClientRequest.Petition.DocumentoDynamicConfig));
                 MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonContent));
@@ -773,8 +766,7 @@ namespace services.mvc.file.Controllers
                 int reintentos = 3;
 
                 //recibos post
-                HttpContent requestContent = Request.Content;
-                string jsonContent = requestContent.ReadAsStringAsync().Result;
+                string jsonContent = Request.Content.ReadAsStringAsync().Result;
 
                 var serializer = new DataContractJsonSerializer(typeof(ClientRequest.Petition.DocumentoDynamicConfig));
                 MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(jsonContent));
@@ -910,8 +902,7 @@ namespace services.mvc.file.Controllers
                         }
                 }
             };
-            List<ClientResponse> responses = request.Execute();
-            return responses;
+            return request.Execute();
         }
 
     }
