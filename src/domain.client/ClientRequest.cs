@@ -82,7 +82,7 @@ namespace domain.client
                 {
                     ClientResponse.ErrorClientResponse error = new ClientResponse.ErrorClientResponse
                     {
-                        number = e is MySqlException ? ((MySqlException)e).Number : 0,
+                        number = e is MySqlException mySqlException ? mySqlException.Number : 0,
                         type = e.GetType().Name,
                         origin = e.StackTrace,
                         message = e.Message
